@@ -1,7 +1,9 @@
+using GARRETRA.RemoteSign.Signatures;
 using GARRETRA.RemoteSign.Utils;
 using GARRETRA.RemoteSign.Utils.Settings;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 namespace GARRETRA.RemoteSign.Example
@@ -19,8 +21,12 @@ namespace GARRETRA.RemoteSign.Example
                 case "log" when args.Length >= 4:
                     RunLog(args[1], args[2], args.Skip(3));
                     return 0;
+                case "sign" when args.Length >= 4:
+                    RunSign(args[1], args[2], args[3], args.Skip(4).ToList());
+                    return 0;
             }
             Console.Error.WriteLine("usage: Example.exe log URL LOGIN MESSAGE...");
+            Console.Error.WriteLine("       Example.exe sign INPUT.pdf OUTPUT.pdf CERTIFICATE.cer [--image FILE] [ATTACHMENT...]");
             return 2;
         }
 
@@ -43,6 +49,41 @@ namespace GARRETRA.RemoteSign.Example
             log.OnExportFinished += (s, e) => Console.WriteLine("export finished");
             log.OnErrorOccured += (s, e) => Console.WriteLine("export failed: " + e);
             log.Export(items);
+        }
+
+        /// <summary>
+        /// Signs with the certificate of the user's store that has the given certificate's serial number,
+        /// with the image at the last page's bottom right, 20 points in.
+        /// </summary>
+        private static void RunSign(string input, string output, string certificate, List<string> options)
+        {
+            RemoteSignatureRequest request = new RemoteSignatureRequest
+            {
+                FileContent = File.ReadAllBytes(input),
+                Type = (byte)SignatureTypes.Remote,
+                Certificate = Convert.ToBase64String(File.ReadAllBytes(certificate)),
+                Reason = "Example signature",
+                Location = "Budapest",
+                Author = Environment.UserName,
+                Title = Path.GetFileNameWithoutExtension(input),
+                Subject = "Signed by the example",
+                Keywords = "example signature",
+                Producer = "GARRETRA example",
+                Creator = "GARRETRA example"
+            };
+            int image = options.IndexOf("--image");
+            if (image >= 0)
+            {
+                request.SignatureImage = Convert.ToBase64String(File.ReadAllBytes(options[image + 1]));
+                request.SignatureImagePage = (byte)SignatureImagePageValues.Last;
+                request.SignatureImageX = (byte)SignatureImageXValues.Right;
+                request.SignatureImageOffsetX = request.SignatureImageOffsetY = 20;
+                options.RemoveRange(image, 2);
+            }
+            request.Attachments = options.Select(file => new AttachmentItem { Name = Path.GetFileName(file), Description = Path.GetFileName(file), Content = File.ReadAllBytes(file) }).ToArray();
+
+            File.WriteAllBytes(output, new Signer(request).SignPdf());
+            Console.WriteLine($"signed {input} into {output} with {request.Attachments.Length} attachment(s)");
         }
     }
 }
