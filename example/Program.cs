@@ -26,7 +26,7 @@ namespace GARRETRA.RemoteSign.Example
                     return 0;
             }
             Console.Error.WriteLine("usage: Example.exe log URL LOGIN MESSAGE...");
-            Console.Error.WriteLine("       Example.exe sign INPUT.pdf OUTPUT.pdf CERTIFICATE.cer [--image FILE] [ATTACHMENT...]");
+            Console.Error.WriteLine("       Example.exe sign INPUT.pdf OUTPUT.pdf CERTIFICATE.cer [--image FILE] [--tsa URL] [ATTACHMENT...]");
             return 2;
         }
 
@@ -71,19 +71,30 @@ namespace GARRETRA.RemoteSign.Example
                 Producer = "GARRETRA example",
                 Creator = "GARRETRA example"
             };
-            int image = options.IndexOf("--image");
-            if (image >= 0)
+            string image = TakeOption(options, "--image");
+            if (image != null)
             {
-                request.SignatureImage = Convert.ToBase64String(File.ReadAllBytes(options[image + 1]));
+                request.SignatureImage = Convert.ToBase64String(File.ReadAllBytes(image));
                 request.SignatureImagePage = (byte)SignatureImagePageValues.Last;
                 request.SignatureImageX = (byte)SignatureImageXValues.Right;
                 request.SignatureImageOffsetX = request.SignatureImageOffsetY = 20;
-                options.RemoveRange(image, 2);
             }
+            request.TimestampUrl = TakeOption(options, "--tsa");
             request.Attachments = options.Select(file => new AttachmentItem { Name = Path.GetFileName(file), Description = Path.GetFileName(file), Content = File.ReadAllBytes(file) }).ToArray();
 
             File.WriteAllBytes(output, new Signer(request).SignPdf());
-            Console.WriteLine($"signed {input} into {output} with {request.Attachments.Length} attachment(s)");
+            Console.WriteLine($"signed {input} into {output} with {request.Attachments.Length} attachment(s)" + (request.TimestampUrl != null ? ", timestamped" : ""));
+        }
+
+        /// <summary>Removes "name VALUE" from the options and returns VALUE; null when it is not there.</summary>
+        private static string TakeOption(List<string> options, string name)
+        {
+            int index = options.IndexOf(name);
+            if (index < 0)
+                return null;
+            string value = options[index + 1];
+            options.RemoveRange(index, 2);
+            return value;
         }
     }
 }
