@@ -1,10 +1,14 @@
 using GARRETRA.RemoteSign.Signatures;
 using GARRETRA.RemoteSign.Utils;
 using GARRETRA.RemoteSign.Utils.Settings;
+using Net.Pkcs11Interop.Common;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Security;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 
 namespace GARRETRA.RemoteSign.Example
 {
@@ -24,9 +28,12 @@ namespace GARRETRA.RemoteSign.Example
                 case "sign" when args.Length >= 4:
                     RunSign(args[1], args[2], args[3], args.Skip(4).ToList());
                     return 0;
+                case "token" when args.Length == 5:
+                    return RunToken(args[1], args[2], args[3], args[4]);
             }
             Console.Error.WriteLine("usage: Example.exe log URL LOGIN MESSAGE...");
             Console.Error.WriteLine("       Example.exe sign INPUT.pdf OUTPUT.pdf CERTIFICATE.cer [--image FILE] [--tsa URL] [ATTACHMENT...]");
+            Console.Error.WriteLine("       Example.exe token TOKEN-FOLDER CERTIFICATE.cer PIN INPUT");
             return 2;
         }
 
@@ -84,6 +91,36 @@ namespace GARRETRA.RemoteSign.Example
 
             File.WriteAllBytes(output, new Signer(request).SignPdf());
             Console.WriteLine($"signed {input} into {output} with {request.Attachments.Length} attachment(s)" + (request.TimestampUrl != null ? ", timestamped" : ""));
+        }
+
+        /// <summary>
+        /// Signs the input's bytes on the PKCS#11 token whose library is TOKEN-FOLDER\System32\eTPKCS11.dll, and
+        /// checks the signature with the certificate.
+        /// </summary>
+        private static int RunToken(string folder, string certificate, string pin, string input)
+        {
+            Environment.SetEnvironmentVariable("windir", folder);
+            Environment.SetEnvironmentVariable("SOFTHSM2_CONF", Path.Combine(folder, "softhsm2.conf"));
+            X509Certificate2 tokenCertificate = new X509Certificate2(certificate);
+            byte[] data = File.ReadAllBytes(input);
+            try
+            {
+                using (ISignature signature = SignatureFactory.Create(SignatureTypes.Pkcs11Native, tokenCertificate, pin))
+                {
+                    byte[] value = signature.Sign(data);
+                    ISigner verifier = SignerUtilities.GetSigner(signature.GetHashAlgorithm() + "with" + signature.GetEncryptionAlgorithm());
+                    verifier.Init(false, DotNetUtilities.FromX509Certificate(tokenCertificate).GetPublicKey());
+                    verifier.BlockUpdate(data, 0, data.Length);
+                    Console.WriteLine($"signed {input} on the token with {signature.GetHashAlgorithm()}with{signature.GetEncryptionAlgorithm()}: " +
+                        (verifier.VerifySignature(value) ? "the signature verifies" : "the signature does NOT verify"));
+                    return 0;
+                }
+            }
+            catch (Pkcs11Exception e)
+            {
+                Console.WriteLine("the token refused: " + e.Message);
+                return 1;
+            }
         }
 
         /// <summary>Removes "name VALUE" from the options and returns VALUE; null when it is not there.</summary>
