@@ -70,6 +70,7 @@ namespace GARRETRA.RemoteSign.Tests
 
             byte[] signed = new Signer(Request(Pdfs.Make(1), certificate)).SignPdf();
 
+            Assert.Null(SignatureFactory.Create(SignatureTypes.None, certificate));
             VerifiedSigner(signed, certificate);
             LP.PdfReader reader = new LP.PdfReader(signed);
             LP.PdfDictionary signature = reader.AcroFields.GetSignatureDictionary(reader.AcroFields.GetSignatureNames()[0]);
