@@ -60,7 +60,7 @@ namespace GARRETRA.RemoteSign.Tests
             }
         }
 
-        public static string Run(string dir, string program, string arguments)
+        public static void Run(string dir, string program, string arguments)
         {
             ProcessStartInfo start = new ProcessStartInfo(program, arguments)
             {
@@ -77,7 +77,6 @@ namespace GARRETRA.RemoteSign.Tests
                 process.WaitForExit();
                 if (process.ExitCode != 0)
                     throw new InvalidOperationException($"{program} {arguments} failed: {output}");
-                return output;
             }
         }
     }

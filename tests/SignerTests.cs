@@ -66,7 +66,7 @@ namespace GARRETRA.RemoteSign.Tests
         [Fact]
         public void SignPdf_SignsWithTheStoreCertificate_WithReasonLocationAndMetadata()
         {
-            X509Certificate2 certificate = Pdfs.StoreCertificate(Dir, "Store Signer " + Guid.NewGuid());
+            X509Certificate2 certificate = Pdfs.StoreCertificate(Dir, "Store Signer");
 
             byte[] signed = new Signer(Request(Pdfs.Make(1), certificate)).SignPdf();
 

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace GARRETRA.RemoteSign.Tests
 {
-    /// <summary>The token's stand-in, set up once: SoftHSM2 at slot 0, its certificates in the user's store.</summary>
+    /// <summary>The token's stand-in, set up once: SoftHSM2 at slot 0, its certificate in the user's store.</summary>
     public class Token
     {
         public const string Pin = "4321";

@@ -110,7 +110,7 @@ namespace iTextSharp.text.pdf.security
 
         public CrlClientOnline(X509Certificate[] chain)
         {
-            foreach (X509Certificate certificate in chain ?? new X509Certificate[0])
+            foreach (X509Certificate certificate in chain)
             {
                 Asn1OctetString extension = certificate.GetExtensionValue(X509Extensions.CrlDistributionPoints);
                 if (extension == null)
@@ -156,8 +156,12 @@ namespace iTextSharp.text.pdf.security
             ICollection<ICrlClient> crlList, object ocspClient, ITSAClient tsaClient, int estimatedSize, CryptoStandard sigtype)
         {
             List<byte[]> crls = new List<byte[]>();
-            foreach (X509Certificate certificate in chain.TakeWhile(certificate => crls.Count == 0))
+            foreach (X509Certificate certificate in chain)
+            {
                 crls = (crlList ?? new ICrlClient[0]).SelectMany(client => client.GetEncoded(certificate, null) ?? new byte[0][]).ToList();
+                if (crls.Count > 0)
+                    break;
+            }
             if (estimatedSize == 0)
                 estimatedSize = 8192 + crls.Sum(crl => crl.Length + 10) + (tsaClient == null ? 0 : 4192);
             List<BC2.X509Certificate> packageChain = chain.Select(Certificates.ToPackage).ToList();
