@@ -10,7 +10,7 @@ using Xunit;
 
 namespace GARRETRA.RemoteSign.Tests
 {
-    /// <summary>The token's stand-in, set up once: SoftHSM2 at slot 0, its certificate in the user's store.</summary>
+    /// <summary>The token's stand-in, set up once: SoftHSM2 at slot 0, its RSA and DSA certificates in the user's store.</summary>
     public class Token
     {
         public const string Pin = "4321";
@@ -24,6 +24,7 @@ namespace GARRETRA.RemoteSign.Tests
         }
 
         public X509Certificate2 Certificate => new X509Certificate2(Path.Combine(Dir, "token.cer"));
+        public X509Certificate2 DsaCertificate => new X509Certificate2(Path.Combine(Dir, "token-dsa.cer"));
     }
 
     public class TokenTests : IClassFixture<Token>
@@ -38,9 +39,10 @@ namespace GARRETRA.RemoteSign.Tests
         [Fact]
         public void Pkcs11Native_SignsOnTheToken_AndTheSignatureVerifies()
         {
-            X509Certificate2 certificate = _token.Certificate;
             byte[] data = Encoding.UTF8.GetBytes("signed on the token");
 
+            // The DSA signature must come DER encoded, as CMS and the verifier take it.
+            foreach (X509Certificate2 certificate in new[] { _token.Certificate, _token.DsaCertificate })
             using (ISignature signature = SignatureFactory.Create(SignatureTypes.Pkcs11Native, certificate, Token.Pin))
             {
                 Assert.Contains(DotNetUtilities.FromX509Certificate(certificate), signature.Chain);

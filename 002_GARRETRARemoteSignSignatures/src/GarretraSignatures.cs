@@ -98,6 +98,7 @@ namespace GARRETRA.RemoteSign.Signatures
                             }
                             catch
                             {
+                                result++;
                             }
                         }
                     }
@@ -122,9 +123,17 @@ namespace GARRETRA.RemoteSign.Signatures
             Pkcs11InteropFactories factories = new Pkcs11InteropFactories();
             _pin = Pin != null ? Pin : "";
             _pkcs11Library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, LIBRARY_PATH, AppType.MultiThreaded);
-            _slot = _pkcs11Library.GetSlotList(SlotsType.WithOrWithoutTokenPresent).Find(slot => slot.SlotId == 0);
-            LoadSignatureDatas(DotNetUtilities.FromX509Certificate(Certificate));
-            LoadCertificate();
+            try
+            {
+                _slot = _pkcs11Library.GetSlotList(SlotsType.WithOrWithoutTokenPresent).Find(slot => slot.SlotId == 0);
+                LoadSignatureDatas(DotNetUtilities.FromX509Certificate(Certificate));
+                LoadCertificate();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         private void LoadSignatureDatas(Org.BouncyCastle.X509.X509Certificate Certificate)
@@ -303,7 +312,7 @@ namespace GARRETRA.RemoteSign.Signatures
                     throw new NotSupportedException();
             }
 
-            if (_encryptionAlgorithm == EncryptionAlgorithms.ECDSA)
+            if (_encryptionAlgorithm == EncryptionAlgorithms.ECDSA || _encryptionAlgorithm == EncryptionAlgorithms.DSA)
                 return ConstructEcdsaSigValue(_session.Sign(mechanism, _signatureDatas.PrivateKey, message));
             else
                 return _session.Sign(mechanism, _signatureDatas.PrivateKey, message);
@@ -391,13 +400,18 @@ namespace GARRETRA.RemoteSign.Signatures
                     return ((RSA)_privateKey).SignData(message, new HashAlgorithmName(GetHashAlgorithm()), RSASignaturePadding.Pkcs1);
 
                 case EncryptionAlgorithms.DSA:
-                    return ((DSACryptoServiceProvider)_privateKey).SignData(message, new HashAlgorithmName(GetHashAlgorithm()));
+                    return ConstructEcdsaSigValue(((DSA)_privateKey).SignData(message, new HashAlgorithmName(GetHashAlgorithm())));
 
                 case EncryptionAlgorithms.ECDSA:
                     return ConstructEcdsaSigValue(((ECDsa)_privateKey).SignData(message, new HashAlgorithmName(GetHashAlgorithm())));
             }
 
             return null;
+        }
+
+        public override void Dispose()
+        {
+            _privateKey.Dispose();
         }
     }
 
@@ -645,8 +659,11 @@ namespace GARRETRA.RemoteSign.Signatures
                         _PdfStamper.SignatureAppearance.Reason = !string.IsNullOrEmpty(Request.Reason) ? Request.Reason : null;
                         _PdfStamper.SignatureAppearance.Location = !string.IsNullOrEmpty(Request.Location) ? Request.Location : null;
                         _ISignature = SignatureFactory.Create((SignatureTypes)Request.Type, new X509Certificate2(Convert.FromBase64String(Request.Certificate)));
-                        _ICrlClient = new List<ICrlClient>() { new CrlClientOnline(_ISignature.Chain) };
-                        MakeSignature.SignDetached(_PdfStamper.SignatureAppearance, _ISignature, _ISignature.Chain, _ICrlClient, null, _ITSAClient, 0, CryptoStandard.CMS);
+                        using (_ISignature)
+                        {
+                            _ICrlClient = new List<ICrlClient>() { new CrlClientOnline(_ISignature.Chain) };
+                            MakeSignature.SignDetached(_PdfStamper.SignatureAppearance, _ISignature, _ISignature.Chain, _ICrlClient, null, _ITSAClient, 0, CryptoStandard.CMS);
+                        }
                     }
 
                     return _MemoryStream.ToArray();

@@ -42,6 +42,11 @@ namespace Microsoft.Office.Interop.Excel
                         sheet.Print();
             }
         }
+
+        /// <summary>Nothing runs apart from this object, so quitting leaves nothing to end.</summary>
+        public void Quit()
+        {
+        }
     }
 
     public class Window

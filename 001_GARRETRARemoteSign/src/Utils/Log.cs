@@ -104,17 +104,17 @@ namespace GARRETRA.RemoteSign.Utils
         }
 
         /// <summary>
-        /// Any failure goes only to OnErrorOccured as its message; OnExportFinished fires only
-        /// after a complete export.
+        /// Any failure goes only to OnErrorOccured as its message, after the Excel it started is quit;
+        /// OnExportFinished fires only after a complete export.
         /// </summary>
         public void Export(List<LogItem> Datas)
         {
 
-
+            Application ExcelApp = null;
             try
             {
                 //Excel létrehozása
-                Application ExcelApp = new Application();
+                ExcelApp = new Application();
 
                 //A Visible kikapcsolásával nem látszik egyből.
                 ExcelApp.Visible = false;
@@ -147,6 +147,8 @@ namespace GARRETRA.RemoteSign.Utils
             }
             catch (Exception ex)
             {
+                if (ExcelApp != null)
+                    ExcelApp.Quit();
                 FireOnErrorOccured(ex.Message);
             }
 
