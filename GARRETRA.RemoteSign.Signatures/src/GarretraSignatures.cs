@@ -151,45 +151,45 @@ namespace GARRETRA.RemoteSign.Signatures
 
             foreach (IObjectHandle foundObject in allFoundObjects)
             {
-                List<IObjectAttribute> attributes2 = _session.GetAttributeValue(foundObject, new List<CKA> { CKA.CKA_SERIAL_NUMBER, CKA.CKA_ID });
+                List<IObjectAttribute> certificateAttributes = _session.GetAttributeValue(foundObject, new List<CKA> { CKA.CKA_SERIAL_NUMBER, CKA.CKA_ID });
 
-                if (Certificate.SerialNumber.ToString() == Asn1Object.FromByteArray(attributes2[0].GetValueAsByteArray()).ToString())
+                if (Certificate.SerialNumber.ToString() == Asn1Object.FromByteArray(certificateAttributes[0].GetValueAsByteArray()).ToString())
                 {
-                    _signatureDatas.IdName = attributes2[1].GetValueAsString();
-                    _signatureDatas.Id = attributes2[1].GetValueAsByteArray();
+                    _signatureDatas.IdName = certificateAttributes[1].GetValueAsString();
+                    _signatureDatas.Id = certificateAttributes[1].GetValueAsByteArray();
                     _signatureDatas.Certificate = foundObject;
                 }
             }
 
             if (_signatureDatas.Id != null)
             {
-                List<IObjectAttribute> attributes3 = new List<IObjectAttribute>()
+                List<IObjectAttribute> publicKeySearchTemplate = new List<IObjectAttribute>()
                 {
                     new ObjectAttributeFactory().Create(CKA.CKA_CLASS         , CKO.CKO_PUBLIC_KEY),
                     new ObjectAttributeFactory().Create(CKA.CKA_ID            , _signatureDatas.Id)
                 };
 
-                List<IObjectHandle> allFoundObjects2 = _session.FindAllObjects(attributes3);
+                List<IObjectHandle> foundPublicKeys = _session.FindAllObjects(publicKeySearchTemplate);
 
-                foreach (IObjectHandle foundObjectkey in allFoundObjects2)
+                foreach (IObjectHandle foundObjectkey in foundPublicKeys)
                 {
                     _signatureDatas.PublicKey = foundObjectkey;
                 }
 
-                List<IObjectAttribute> attributes4 = new List<IObjectAttribute>()
+                List<IObjectAttribute> privateKeySearchTemplate = new List<IObjectAttribute>()
                 {
                     new ObjectAttributeFactory().Create(CKA.CKA_CLASS         , CKO.CKO_PRIVATE_KEY),
                     new ObjectAttributeFactory().Create(CKA.CKA_ID            , _signatureDatas.Id)
                 };
 
-                List<IObjectHandle> allFoundObjects4 = _session.FindAllObjects(attributes4);
+                List<IObjectHandle> foundPrivateKeys = _session.FindAllObjects(privateKeySearchTemplate);
 
-                foreach (IObjectHandle foundObjectkey in allFoundObjects4)
+                foreach (IObjectHandle foundObjectkey in foundPrivateKeys)
                 {
                     _signatureDatas.PrivateKey = foundObjectkey;
-                    List<IObjectAttribute> attributes5 = _session.GetAttributeValue(foundObjectkey, new List<CKA> { CKA.CKA_KEY_TYPE });
+                    List<IObjectAttribute> keyTypeAttributes = _session.GetAttributeValue(foundObjectkey, new List<CKA> { CKA.CKA_KEY_TYPE });
 
-                    switch (attributes5[0].GetValueAsUlong())
+                    switch (keyTypeAttributes[0].GetValueAsUlong())
                     {
                         case (ulong)CKK.CKK_RSA:
                             _encryptionAlgorithm = EncryptionAlgorithms.RSA;
@@ -212,8 +212,8 @@ namespace GARRETRA.RemoteSign.Signatures
 
         private void LoadCertificate()
         {
-            List<IObjectAttribute> attributes6 = _session.GetAttributeValue(_signatureDatas.Certificate, new List<CKA>() { CKA.CKA_VALUE, CKA.CKA_LABEL });
-            _certificate = new Org.BouncyCastle.X509.X509Certificate(X509CertificateStructure.GetInstance(attributes6[0].GetValueAsByteArray()));
+            List<IObjectAttribute> certificateValueAttributes = _session.GetAttributeValue(_signatureDatas.Certificate, new List<CKA>() { CKA.CKA_VALUE, CKA.CKA_LABEL });
+            _certificate = new Org.BouncyCastle.X509.X509Certificate(X509CertificateStructure.GetInstance(certificateValueAttributes[0].GetValueAsByteArray()));
         }
 
         public override byte[] Sign(byte[] message)
