@@ -360,9 +360,7 @@ namespace GARRETRA.RemoteSign.Signatures
         public RemoteSignature(X509Certificate2 Certificate)
         {
             _certificate = DotNetUtilities.FromX509Certificate(Certificate);
-            AsymmetricAlgorithm _AsymmetricAlgorithm = null;
-
-            _AsymmetricAlgorithm = Certificate.GetRSAPrivateKey();
+            AsymmetricAlgorithm _AsymmetricAlgorithm = Certificate.GetRSAPrivateKey();
             if (_AsymmetricAlgorithm != null)
             {
                 _encryptionAlgorithm = EncryptionAlgorithms.RSA;
@@ -628,17 +626,17 @@ namespace GARRETRA.RemoteSign.Signatures
                         {
                             float MaxSignatureImageHeight = 150.00f;
                             float MaxSignatureImageWidth = 150.00f;
-                            float OffsetX = (float)(Request.SignatureImageOffsetX.GetValueOrDefault());
-                            float OffsetY = (float)(Request.SignatureImageOffsetY.GetValueOrDefault());
-                            int Page = Request.SignatureImagePage.GetValueOrDefault() == 0 ? 1 : _PdfReader.NumberOfPages;
+                            float OffsetX = Request.SignatureImageOffsetX.GetValueOrDefault();
+                            float OffsetY = Request.SignatureImageOffsetY.GetValueOrDefault();
+                            int Page = Request.SignatureImagePage.GetValueOrDefault() == (byte)SignatureImagePageValues.First ? 1 : _PdfReader.NumberOfPages;
 
                             Image _SignatureImage = Image.GetInstance(Convert.FromBase64String(Request.SignatureImage));
                             float HeightImage = _SignatureImage.Height;
                             float WidthImage = _SignatureImage.Width;
                             if (HeightImage > MaxSignatureImageHeight || WidthImage > MaxSignatureImageWidth)
                             {
-                                float wfactor = (float)MaxSignatureImageWidth / _SignatureImage.Width;
-                                float hfactor = (float)MaxSignatureImageHeight / _SignatureImage.Height;
+                                float wfactor = MaxSignatureImageWidth / _SignatureImage.Width;
+                                float hfactor = MaxSignatureImageHeight / _SignatureImage.Height;
                                 float mfactor = wfactor < hfactor ? wfactor : hfactor;
                                 HeightImage = _SignatureImage.Height * mfactor;
                                 WidthImage = _SignatureImage.Width * mfactor;
